@@ -120,7 +120,9 @@ namespace KB2PicEditor {
 			OpenFileDialog dialog = new OpenFileDialog();
 			dialog.Filter = "PNG Files|*.png";
 			if(dialog.ShowDialog()==DialogResult.OK) {
-				Bitmap img = new Bitmap(Image.FromFile(dialog.FileName));
+				Image file = Image.FromFile(dialog.FileName);
+				Bitmap img = new Bitmap(file);
+				file.Dispose();
 				if(img.Width!=96 || img.Height!=60) {
 					MessageBox.Show("Ошибка! Размер изображения должен быть 96х60");
 				}else {
@@ -153,8 +155,8 @@ namespace KB2PicEditor {
 				System.IO.FileStream stream = new System.IO.FileStream(dialog.FileName,System.IO.FileMode.Open);
 				Int64 offset = 0;
 				try {
-					offset = Convert.ToInt64(imageOffsetBox.Text)*2880;
-				}catch(FormatException ) {
+					offset = Convert.ToUInt32(imageOffsetBox.Text)*2880L;
+				}catch(Exception ) {
 					stream.Close();
 					MessageBox.Show("В поле номера изображения разрешается вводить только числа","Ошибка",MessageBoxButtons.OK,MessageBoxIcon.Hand,MessageBoxDefaultButton.Button1,MessageBoxOptions.DefaultDesktopOnly);
 					return;

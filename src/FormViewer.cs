@@ -103,9 +103,9 @@ namespace KB2PicEditor {
 				Int64 imageOffset = 0;
 				try {
 					// Each picture takes 2880 bytes: four planes of 720 bytes, 12 bytes by 60 rows
-					// each. Slot 3 therefore starts at byte 8640.
-					imageOffset = Convert.ToInt64(imageOffsetBox.Text)*2880;
-				}catch(FormatException ) {
+					// each. Slot 3 therefore starts at byte 8640. A negative slot counts as no number.
+					imageOffset = Convert.ToUInt32(imageOffsetBox.Text)*2880L;
+				}catch(Exception ) {
 					MessageBox.Show("В поле номера изображения разрешается вводить только числа","Ошибка",MessageBoxButtons.OK,MessageBoxIcon.Hand,MessageBoxDefaultButton.Button1,MessageBoxOptions.DefaultDesktopOnly);
 					return;
 				}
@@ -141,7 +141,12 @@ namespace KB2PicEditor {
 			if(lastPic=="")
 				return;
 			
-			Int64 offset = Convert.ToInt64(imageOffsetBox.Text)*2880;
+			Int64 offset = 0;
+			try {
+				offset = Convert.ToUInt32(imageOffsetBox.Text)*2880L;
+			}catch(Exception ) {
+				return;
+			}
 			Int64 fileLength = new FileInfo(lastPic).Length;
 			FolderBrowserDialog fileDialog = new FolderBrowserDialog();
 			fileDialog.SelectedPath = this.saveAll_LastSelectedFolder;
@@ -155,10 +160,9 @@ namespace KB2PicEditor {
 					fname = fname.Substring(0,fname.LastIndexOf('.'));
 				}catch(Exception ) {}
 				Int32 i = 0;
-				// Saves every whole or partial slot from the current one up to the end of the
-				// file, numbered from 0. A partial last slot would throw here, because nothing
-				// catches the overflow in this loop.
-				for(;offset<fileLength;offset+=2880,i++) {
+				// Saves every whole slot from the current one up to the end of the file, numbered
+				// from 0. A partial last slot is left out, as the viewer cannot show it either.
+				for(;offset+2880<=fileLength;offset+=2880,i++) {
 					getPicImage(lastPic,offset).Save(path+Path.DirectorySeparatorChar+fname+"_"+i+".png");
 				}
 				
@@ -172,10 +176,10 @@ namespace KB2PicEditor {
 			
 			Int64 imageOffset = 0;
 			try {
-				// Text that is not a number resets the box to "0". That raises TextChanged again
-				// and reloads slot 0.
-				imageOffset = Convert.ToInt64(imageOffsetBox.Text)*2880;
-			}catch(FormatException ) {
+				// Text that is not a number, or a negative one, resets the box to "0". That raises
+				// TextChanged again and reloads slot 0.
+				imageOffset = Convert.ToUInt32(imageOffsetBox.Text)*2880L;
+			}catch(Exception ) {
 				imageOffsetBox.Text = "0";
 				return;
 			}
@@ -185,9 +189,9 @@ namespace KB2PicEditor {
 				imageBox.Refresh();
 			}catch(OverflowException ) {
 				MessageBox.Show("Данный файл не содержит столько изображений","Ошибка",MessageBoxButtons.OK,MessageBoxIcon.Hand,MessageBoxDefaultButton.Button1,MessageBoxOptions.DefaultDesktopOnly);
-				// Steps back one slot. Setting the text re-enters this handler, so an empty or
-				// short file can keep failing until the slot count is valid again.
-				imageOffsetBox.Text = ""+(imageOffset/2880-1);
+				// Steps back one slot, but not below 0. Setting the text re-enters this handler, so
+				// an empty or short file fails once more at slot 0 and stops there.
+				imageOffsetBox.Text = ""+Math.Max(0,imageOffset/2880-1);
 			}
 		}
 		
@@ -198,7 +202,7 @@ namespace KB2PicEditor {
 		private System.Drawing.Image getPicImage(String fileName, Int64 offset) {
 			System.Drawing.Bitmap image = new System.Drawing.Bitmap(96,60);
 				
-				using(System.IO.FileStream stream = new System.IO.FileStream(fileName,FileMode.Open)) {
+				using(System.IO.FileStream stream = new System.IO.FileStream(fileName,FileMode.Open,FileAccess.Read)) {
 					for(Int32 y = 0;y<60;y++) {
 						for(Int32 x = 0;x<12;x++) {
 							stream.Position = offset;

@@ -82,8 +82,10 @@ namespace KB2PicEditor.Tests {
 		[Fact]
 		public void saveToPicWithSlotNotANumberShowsMessageAndWritesNothing() {
 			String path = pic(1);
-			box(editor).Text = "x";
-			Assert.Equal(new String[] {NOT_A_NUMBER},run(()=>click(editor,"Save to PIC"),file(path)));
+			foreach(String number in new String[] {"x","-1"}) {
+				box(editor).Text = number;
+				Assert.Equal(new String[] {NOT_A_NUMBER},run(()=>click(editor,"Save to PIC"),file(path)));
+			}
 			Assert.Equal(slot(1),File.ReadAllBytes(path));
 		}
 		
@@ -101,6 +103,7 @@ namespace KB2PicEditor.Tests {
 		
 		[Theory]
 		[InlineData("x",NOT_A_NUMBER)]
+		[InlineData("-1",NOT_A_NUMBER)]
 		[InlineData("3",PAST_THE_END)]
 		public void loadPicWithBadSlotShowsMessage(String number, String message) {
 			FormViewer viewer = openViewer();
@@ -125,13 +128,20 @@ namespace KB2PicEditor.Tests {
 		[Fact]
 		public void typedSlotPastTheEndStepsBackAndTextResetsToZero() {
 			FormViewer viewer = openViewer();
-			run(()=>click(viewer,"Load PIC"),file(pic(1,2,3)));
+			String path = pic(1,2,3);
+			run(()=>click(viewer,"Load PIC"),file(path));
 			Assert.Equal(new String[] {PAST_THE_END},run(()=>box(viewer).Text = "3"));
 			Assert.Equal("2",box(viewer).Text);
 			assertSlot(3,shown(viewer));
-			box(viewer).Text = "x";
+			foreach(String number in new String[] {"x","-1"}) {
+				box(viewer).Text = number;
+				Assert.Equal("0",box(viewer).Text);
+				assertSlot(1,shown(viewer));
+			}
+			// In a file shorter than one slot, stepping back stops at slot 0.
+			File.WriteAllBytes(path,new Byte[100]);
+			Assert.Equal(new String[] {PAST_THE_END,PAST_THE_END},run(()=>box(viewer).Text = "1"));
 			Assert.Equal("0",box(viewer).Text);
-			assertSlot(1,shown(viewer));
 		}
 		
 		[Fact]
@@ -154,8 +164,13 @@ namespace KB2PicEditor.Tests {
 		[Fact]
 		public void saveAllWritesOnePngPerSlotFromTheCurrentOne() {
 			FormViewer viewer = openViewer();
+			box(viewer).Text = "x";
+			String path = pic(1,2,3);
+			// A partial last slot is left out.
+			File.AppendAllText(path,"partial");
+			Assert.Equal(new String[] {NOT_A_NUMBER},run(()=>click(viewer,"Load PIC"),file(path)));
+			Assert.Empty(run(()=>click(viewer,"Save All")));
 			box(viewer).Text = "1";
-			run(()=>click(viewer,"Load PIC"),file(pic(1,2,3)));
 			String target = Directory.CreateDirectory(Path.Combine(dir,"all")).FullName;
 			Assert.Equal(new String[] {"Saved."},run(()=>click(viewer,"Save All"),folder(target)));
 			Assert.Equal(new String[] {"TEST_0.png","TEST_1.png"},Directory.GetFiles(target).Select(Path.GetFileName).OrderBy(n=>n));
