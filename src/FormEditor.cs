@@ -82,7 +82,7 @@ namespace KB2PicEditor {
 			buttonOpenViewer.Width = 120;
 			buttonOpenViewer.Top = Height-buttonOpenViewer.Height-32;
 			buttonOpenViewer.Text = "Open Viewer";
-			buttonOpenViewer.Click += (f, g)=>{new FormViewer().Show();};
+			buttonOpenViewer.Click += (sender, args)=>{new FormViewer().Show();};
 			
 			imageOffsetBox = new TextBox();
 			imageOffsetBox.Width = 75;

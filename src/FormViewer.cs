@@ -52,12 +52,12 @@ namespace KB2PicEditor {
 			imageOffsetMinus.Left = 0;
 			imageOffsetMinus.Top = 24;
 			imageOffsetMinus.Text = "<";
-			imageOffsetMinus.Click += (f, g)=>{
+			imageOffsetMinus.Click += (sender, args)=>{
 				try {
-					Int64 er = Convert.ToInt64(imageOffsetBox.Text);
+					Int64 slot = Convert.ToInt64(imageOffsetBox.Text);
 					// Steps down by one but never below zero; text that is not a number is left as
 					// it is.
-					imageOffsetBox.Text = "" + (((er-1)<0)?(er):(er-1));
+					imageOffsetBox.Text = "" + (((slot-1)<0)?(slot):(slot-1));
 				}catch(Exception ) {
 				}
 			};
@@ -68,10 +68,10 @@ namespace KB2PicEditor {
 			imageOffsetPlus.Left = 32;
 			imageOffsetPlus.Top = 24;
 			imageOffsetPlus.Text = ">";
-			imageOffsetPlus.Click += (f, g)=>{
+			imageOffsetPlus.Click += (sender, args)=>{
 				try {
-					Int64 er = Convert.ToInt64(imageOffsetBox.Text);
-					imageOffsetBox.Text = "" + (er+1);
+					Int64 slot = Convert.ToInt64(imageOffsetBox.Text);
+					imageOffsetBox.Text = "" + (slot+1);
 				}catch(Exception ) {
 				}
 			};
@@ -148,11 +148,11 @@ namespace KB2PicEditor {
 				return;
 			}
 			Int64 fileLength = new FileInfo(lastPic).Length;
-			FolderBrowserDialog fileDialog = new FolderBrowserDialog();
-			fileDialog.SelectedPath = this.saveAll_LastSelectedFolder;
-			if(fileDialog.ShowDialog()==DialogResult.OK) {
-				saveAll_LastSelectedFolder = fileDialog.SelectedPath;
-				String path = fileDialog.SelectedPath;
+			FolderBrowserDialog folderDialog = new FolderBrowserDialog();
+			folderDialog.SelectedPath = this.saveAll_LastSelectedFolder;
+			if(folderDialog.ShowDialog()==DialogResult.OK) {
+				saveAll_LastSelectedFolder = folderDialog.SelectedPath;
+				String path = folderDialog.SelectedPath;
 				// The file name is cut at the last separator and then at the last dot. A name with
 				// no dot makes Substring throw, and the catch below keeps the whole name.
 				String fname = lastPic.Substring(lastPic.LastIndexOf(Path.DirectorySeparatorChar)+1);
