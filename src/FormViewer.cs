@@ -219,13 +219,13 @@ namespace KB2PicEditor {
 								// means the layer is set. The editor writes them with getNotValue
 								// for the same reason.
 								if(!green.getBit(7-i)) {
-									colorIndex |= 1;
+									colorIndex |= FormEditor.LAYER_GREEN;
 								}if(yellow.getBit(7-i)) {
-									colorIndex |= 2;
+									colorIndex |= FormEditor.LAYER_YELLOW;
 								}if(!gray.getBit(7-i)) {
-									colorIndex |= 4;
+									colorIndex |= FormEditor.LAYER_GRAY;
 								}if(blue.getBit(7-i)) {
-									colorIndex |= 8;
+									colorIndex |= FormEditor.LAYER_BLUE;
 								}
 								// Index 0 is left as the bitmap's default transparent pixel. Any
 								// other index is looked up by value in the editor's palette, and
