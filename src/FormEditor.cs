@@ -166,13 +166,13 @@ namespace KB2PicEditor {
 				for(Int32 y = 0;y<60;y++) {
 					for(Int32 x = 0;x<12;x++) {
 						stream.Position = offset;
-						stream.WriteByte(Convert.ToByte(green[x,y].getNotValue()));
+						stream.WriteByte(green[x,y].getNotValue());
 						stream.Position = 720+offset;
-						stream.WriteByte(Convert.ToByte(yellow[x,y].getValue()));
+						stream.WriteByte(yellow[x,y].getValue());
 						stream.Position = 1440+offset;
-						stream.WriteByte(Convert.ToByte(gray[x,y].getNotValue()));
+						stream.WriteByte(gray[x,y].getNotValue());
 						stream.Position = 2160+offset;
-						stream.WriteByte(Convert.ToByte(blue[x,y].getValue()));
+						stream.WriteByte(blue[x,y].getValue());
 						offset++;
 					}
 				}

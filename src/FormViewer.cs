@@ -110,8 +110,7 @@ namespace KB2PicEditor {
 					return;
 				}
 				try {
-					System.Drawing.Image pic = getPicImage(dialog.FileName,imageOffset);
-					imageBox.Image = pic;
+					imageBox.Image = getPicImage(dialog.FileName,imageOffset);
 				}catch(OverflowException ) {
 					MessageBox.Show("Данный файл не содержит столько изображений","Ошибка",MessageBoxButtons.OK,MessageBoxIcon.Hand,MessageBoxDefaultButton.Button1,MessageBoxOptions.DefaultDesktopOnly);
 				}
@@ -184,8 +183,7 @@ namespace KB2PicEditor {
 				return;
 			}
 			try {
-				System.Drawing.Image pic = getPicImage(lastPic,imageOffset);
-				imageBox.Image = pic;
+				imageBox.Image = getPicImage(lastPic,imageOffset);
 				imageBox.Refresh();
 			}catch(OverflowException ) {
 				MessageBox.Show("Данный файл не содержит столько изображений","Ошибка",MessageBoxButtons.OK,MessageBoxIcon.Hand,MessageBoxDefaultButton.Button1,MessageBoxOptions.DefaultDesktopOnly);
